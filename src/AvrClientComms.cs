@@ -20,6 +20,7 @@ namespace Zenvatix.SimplSharp.NadAvr
         private TCPClient _client;
         private CTimer _connectionWatcher;
         private CCriticalSection _watcherLock = new CCriticalSection();
+        private string _partialLine = String.Empty;
 
         public AvrClientComms(AvrClient parent, string ipAddr, ushort port)
         {
@@ -135,18 +136,27 @@ namespace Zenvatix.SimplSharp.NadAvr
         {
             if (bytesIn > 0)
             {
-                // A reply can be split across two receives; a partial line then parses badly or
-                // does not match.
-                string data = Encoding.ASCII.GetString(_client.IncomingDataBuffer, 0, bytesIn);
+                // A reply can be split across two receives, so the text after the last line end is
+                // kept and completed by the next receive.
+                string data = _partialLine + Encoding.ASCII.GetString(_client.IncomingDataBuffer, 0, bytesIn);
 
-                string[] lines = data.Split(new char[] { '\n' });
+                string[] lines = data.Split(new char[] { '\r', '\n' });
+                _partialLine = lines[lines.Length - 1];
+                lines[lines.Length - 1] = String.Empty;
                 foreach (string l in lines)
                 {
                     string line = (l).Trim();
 
                     if (!String.IsNullOrEmpty(line))
                     {
-                        ParseResponse(line);
+                        try
+                        {
+                            ParseResponse(line);
+                        }
+                        catch (FormatException)
+                        {
+                            // A value that is not a whole number is skipped with its line.
+                        }
                     }
                 }
 
@@ -178,9 +188,7 @@ namespace Zenvatix.SimplSharp.NadAvr
                         _parent.MuteReport(zoneEnum, paramVal.ToLower() == "on");
                         break;
                     case "volume":
-                        // Convert.ToInt32 throws on a non-numeric value, so a malformed reply
-                        // aborts parsing of the rest of that receive and skips re-arming the
-                        // receive.
+                        // Convert.ToInt32 throws on a non-numeric value; OnReceive skips that line.
                         _parent.VolumeReport(zoneEnum, Convert.ToInt32(paramVal));
                         break;
                     case "volume.min":
@@ -327,6 +335,7 @@ namespace Zenvatix.SimplSharp.NadAvr
         /// </summary>
         private void AttemptConnection()
         {
+            _partialLine = String.Empty;
             _client.ConnectToServer();
             _client.ReceiveDataAsync(new TCPClientReceiveCallback(OnReceive));
             Send(ZoneEnum.Main, ".Volume.Min?");

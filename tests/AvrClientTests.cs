@@ -3,6 +3,7 @@ using Crestron.SimplSharp;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 using Zenvatix.SimplSharp.NadAvr;
 
@@ -221,8 +222,14 @@ namespace NadAvr.Tests
             BlockingCollection<string> commands = new BlockingCollection<string>();
             Receiver receiver = Connect(commands);
 
-            receiver.Report("Zone2.Power=On\nnonsense\nZone9.Mute=On");
+            receiver.Report("Zone2.Power=On\nnonsense\nMain.Volume=-40.5\nZone9.Mute=On");
             Expect(_reports, "1,0,1", "0,1,1");
+
+            // A reply split across two receives is reported once, whole.
+            receiver.Send("Zone2.Source=1");
+            Thread.Sleep(200);
+            receiver.Report("2");
+            Expect(_reports, "1,3,12");
         }
     }
 }

@@ -208,8 +208,7 @@ namespace Zenvatix.SimplSharp.NadAvr
             int rangeMax = zoneMax - zoneMin;
             // The product stays below 2^31 for any range under about 32768, so int does not
             // overflow at realistic ranges.
-            int devVol = (int)fullScaleVol * rangeMax / 65535 + zoneMin;
-            return devVol;
+            return fullScaleVol * rangeMax / 65535 + zoneMin;
         }
 
         /// <summary>

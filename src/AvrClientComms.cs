@@ -27,7 +27,7 @@ namespace Zenvatix.SimplSharp.NadAvr
             _parent = parent;
             _ipAddr = ipAddr;
             _port = port;
-            _client = new TCPClient(ipAddr, (int)port, TCP_BUFFER_SIZE);
+            _client = new TCPClient(ipAddr, port, TCP_BUFFER_SIZE);
 
             // Port 0 is what the AvrClient constructor passes, so that instance never subscribes,
             // starts the timer or connects.
@@ -145,7 +145,7 @@ namespace Zenvatix.SimplSharp.NadAvr
                 lines[lines.Length - 1] = String.Empty;
                 foreach (string l in lines)
                 {
-                    string line = (l).Trim();
+                    string line = l.Trim();
 
                     if (!String.IsNullOrEmpty(line))
                     {
@@ -175,7 +175,7 @@ namespace Zenvatix.SimplSharp.NadAvr
             // "Volume.Min".
             if (dotPos >= 0 && eqPos >= 0 && dotPos < eqPos)
             {
-                ZoneEnum zoneEnum = StringToZone((response.Substring(0, dotPos)));
+                ZoneEnum zoneEnum = StringToZone(response.Substring(0, dotPos));
                 string paramName = response.Substring(dotPos + 1, eqPos - dotPos - 1);
                 string paramVal = response.Substring(eqPos + 1);
 
@@ -259,18 +259,18 @@ namespace Zenvatix.SimplSharp.NadAvr
             switch (mode.ToLower())
             {
                 default:
-                    return (int)0;
+                    return 0;
                 case "enhancedstereo":
-                    return (int)1;
+                    return 1;
                 case "ears":
-                    return (int)2;
+                    return 2;
                 case "dolbysurround":
-                    return (int)3;
+                    return 3;
                 case "stereodownmix":
-                    return (int)4;
+                    return 4;
                 case "neuralx":
                 case "neural:x":
-                    return (int)5;
+                    return 5;
             }
         }
 

@@ -215,8 +215,8 @@ namespace Zenvatix.SimplSharp.NadAvr
                     case "listeningmode.pcm.surround":
                         // Takes the first dot, so "listeningmode.dolby.stereo" leaves
                         // "dolby.stereo", matching the keys in StringToFormat.
-                        int lastDotPos = paramName.IndexOf('.');
-                        string formatName = paramName.Substring(lastDotPos + 1);
+                        int firstDotPos = paramName.IndexOf('.');
+                        string formatName = paramName.Substring(firstDotPos + 1);
                         _parent.ListeningModeReport(zoneEnum, StringToListeningMode(paramVal), StringToFormat(formatName));
                         break;
                 }
